@@ -1,0 +1,6 @@
+namespace DutyIsland.Models;
+
+public class Student
+{
+    public string Name { get; set; } = "";
+}
