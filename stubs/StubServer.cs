@@ -52,6 +52,7 @@ public sealed class StubServer : IDisposable
                 var body = Answer(Uri.UnescapeDataString(context.Request.Url!.AbsolutePath));
                 if (body == null)
                     response.StatusCode = 404;
+                else
                 {
                     response.ContentLength64 = body.Length;
                     await response.OutputStream.WriteAsync(body);
