@@ -8,7 +8,7 @@ namespace DutyIsland.Services;
 public class WeatherService
 {
     private const string DefaultBaseUrl = "https://wttr.in/";
-    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
+    private static readonly HttpClient Http = new();
     private readonly string _cachePath;
 
     public WeatherInfo? Current { get; private set; }
