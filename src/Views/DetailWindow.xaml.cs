@@ -51,7 +51,8 @@ public partial class DetailWindow : Window
             // shows a dash.
             var who = dd.Students.Count > 0 ? dd.Students[i % dd.Students.Count].Name : "—";
             var card = new Border { Background = new SolidColorBrush(Color.FromRgb(44,44,46)), CornerRadius = new CornerRadius(14), Padding = new Thickness(16,12,16,12), Margin = new Thickness(0,0,0,8) };
-            card.Opacity = 0;
+            // Hidden only when Window_Loaded will fade it in.
+            card.Opacity = cfg.AnimationsEnabled ? 0 : 1;
             var grid = new Grid();
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(40) });
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(90) });

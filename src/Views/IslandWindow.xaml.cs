@@ -22,7 +22,8 @@ public partial class IslandWindow : Window
 
     /// <summary>
     /// Hover fading needs polling because the window is click-through and never receives mouse
-    /// events. The cursor is checked every 100 ms for as long as the window lives.
+    /// events. The cursor is checked every 100 ms for as long as the window lives, except during
+    /// the entrance fade.
     /// </summary>
     public IslandWindow(ConfigService config, DutyService duty, WeatherService weather)
     {
@@ -80,6 +81,10 @@ public partial class IslandWindow : Window
         {
             EasingFunction = new BackEase { EasingMode = EasingMode.EaseOut, Amplitude = 0.4 }
         };
+
+        // Hover fading waits for the entrance fade, which it would otherwise cut short.
+        _hoverTimer.Stop();
+        fadeIn.Completed += (_, _) => _hoverTimer.Start();
 
         IslandTranslate.BeginAnimation(TranslateTransform.YProperty, slideUp);
         IslandBorder.BeginAnimation(OpacityProperty, fadeIn);
@@ -150,7 +155,10 @@ public partial class IslandWindow : Window
     // ── Mouse hover ──
     private void HoverTimer_Tick(object? sender, EventArgs e)
     {
-        System.Drawing.Point mouse = System.Windows.Forms.Cursor.Position;
+        // The cursor comes in physical pixels; Left and Top are device-independent units.
+        System.Drawing.Point cursor = System.Windows.Forms.Cursor.Position;
+        DpiScale dpi = VisualTreeHelper.GetDpi(this);
+        var mouse = new Point(cursor.X / dpi.DpiScaleX, cursor.Y / dpi.DpiScaleY);
         int left = (int)Left;
         int top = (int)Top;
         int right = left + (int)ActualWidth;

@@ -100,11 +100,11 @@ public partial class UpdateWindow : Window
         UpdateBtn.IsEnabled = false;
         LaterBtn.IsEnabled = false;
         ProgressPanel.Visibility = Visibility.Visible;
-        // The window gains the 144 px progress row. Moving up 72 px, half of that, keeps it
-        // roughly centred.
+        // The window gains the 144 px progress row on the first attempt. Moving up 72 px, half of
+        // that, keeps it roughly centred; a retry keeps its place.
+        if (ProgressRow.Height.Value != 144) Top -= 72;
         ProgressRow.Height = new GridLength(144);
         Height = 644;  // 进度面板增大，窗口相应加高
-        Top -= 72;
 
         StatusText.Foreground = Brushes.DeepSkyBlue;
         StatusText.Text = "正在准备更新…";
