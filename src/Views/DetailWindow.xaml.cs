@@ -27,18 +27,18 @@ public partial class DetailWindow : Window
         // The zh-CN culture gives a Chinese weekday name whatever the system culture is.
         DateText.Text = today.ToString("yyyy年M月d日 dddd", new CultureInfo("zh-CN"));
 
-        var dd = _duty.GetDuty(today);
+        var todayDuty = _duty.GetDuty(today);
         var cfg = _config.Config;
 
         // 学生卡片
-        foreach (var s in dd.Students)
+        foreach (var s in todayDuty.Students)
         {
             var card = new Border
             {
                 Background = new SolidColorBrush(Color.FromRgb(44,44,46)),
                 CornerRadius = new CornerRadius(12), Padding = new Thickness(14,8,14,8), Margin = new Thickness(0,0,8,8)
             };
-            card.Child = new TextBlock { Text = s.Name, FontSize = 13, Foreground = new SolidColorBrush(System.Windows.Media.Colors.White) };
+            card.Child = new TextBlock { Text = s.Name, FontSize = 13, Foreground = new SolidColorBrush(Colors.White) };
             StudentPanel.Children.Add(card);
         }
 
@@ -49,7 +49,7 @@ public partial class DetailWindow : Window
             // Tasks go round-robin over today's students. With 5 tasks and 2 students, tasks 0, 2
             // and 4 go to the first student and 1 and 3 to the second. With no students every task
             // shows a dash.
-            var who = dd.Students.Count > 0 ? dd.Students[i % dd.Students.Count].Name : "—";
+            var who = todayDuty.Students.Count > 0 ? todayDuty.Students[i % todayDuty.Students.Count].Name : "—";
             var card = new Border { Background = new SolidColorBrush(Color.FromRgb(44,44,46)), CornerRadius = new CornerRadius(14), Padding = new Thickness(16,12,16,12), Margin = new Thickness(0,0,0,8) };
             // Hidden only when Window_Loaded will fade it in.
             card.Opacity = cfg.AnimationsEnabled ? 0 : 1;
@@ -71,7 +71,7 @@ public partial class DetailWindow : Window
         var tomorrow = _duty.GetDuty(today.AddDays(1));
         // Names are listed only when there are students and tomorrow is not a rest day; otherwise
         // the rest-day text is shown.
-        TomorrowText.Text = tomorrow.Students.Count > 0 && !tomorrow.IsRestDay ? string.Join("、", System.Linq.Enumerable.Select<Models.Student, string>(tomorrow.Students, (Models.Student s) => s.Name)) : "明日休息";
+        TomorrowText.Text = tomorrow.Students.Count > 0 && !tomorrow.IsRestDay ? string.Join("、", tomorrow.Students.Select(s => s.Name)) : "明日休息";
     }
 
     private void Window_Loaded(object sender, RoutedEventArgs e)
