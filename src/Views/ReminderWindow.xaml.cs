@@ -14,7 +14,7 @@ public partial class ReminderWindow : Window
     private readonly int _duration; // seconds
     private int _elapsed;
 
-    public ReminderWindow(DailyDuty duty, System.Collections.Generic.List<string> tasks, int duration)
+    public ReminderWindow(DailyDuty duty, List<string> tasks, int duration)
     {
         InitializeComponent();
         _duration = duration;

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using DutyIsland.Services;
 using DutyIsland.ViewModels;
-using Point = System.Windows.Point;
 
 namespace DutyIsland.Views;
 

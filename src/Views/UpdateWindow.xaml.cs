@@ -7,8 +7,6 @@ using System.Windows.Threading;
 using DutyIsland.Services;
 using Brush = System.Windows.Media.Brush;
 using Brushes = System.Windows.Media.Brushes;
-using Button = System.Windows.Controls.Button;
-using Point = System.Windows.Point;
 
 namespace DutyIsland.Views;
 
@@ -137,7 +135,7 @@ public partial class UpdateWindow : Window
             StatusText.Text = "下载完成，即将自动重启完成更新…";
             // The package is applied before the app shuts itself down.
             UpdateService.Apply(dir);
-            System.Windows.Application.Current.Shutdown();
+            Application.Current.Shutdown();
         }
         catch (Exception ex)
         {

@@ -45,10 +45,10 @@ public partial class WelcomeWindow : Window
         // Any step above 3 falls to Step4.
         var current = step switch
         {
-            1 => (StackPanel)Step1,
-            2 => (StackPanel)Step2,
-            3 => (StackPanel)Step3,
-            _ => (StackPanel)Step4
+            1 => Step1,
+            2 => Step2,
+            3 => Step3,
+            _ => Step4
         };
         var fade = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(250))
             { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } };
