@@ -214,7 +214,7 @@ public partial class App : Application
             }
             if (!info.HasUpdate)
             {
-                if (manual) MessageBox.Show("当前已是最新版本 v1.0.4。", "检查更新", MessageBoxButton.OK, MessageBoxImage.Information);
+                if (manual) MessageBox.Show($"当前已是最新版本 v{UpdateService.CurrentVersion}。", "检查更新", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
             // A skipped version silences only automatic checks; manual checks and forced updates

@@ -37,7 +37,7 @@ public partial class UpdateWindow : Window
         _info = info;
         _config = config;
 
-        CurrentVerText.Text = "当前 v1.0.4";
+        CurrentVerText.Text = $"当前 v{UpdateService.CurrentVersion}";
         VersionText.Text = $"新版本 v{info.Latest} 已发布";
         TitleText.Text = string.IsNullOrWhiteSpace(info.Title) ? "建议更新到最新版本以获得改进" : info.Title;
         ChangelogBox.Text = string.IsNullOrWhiteSpace(info.Changelog)
